@@ -89,6 +89,9 @@ namespace PelvoLin
             return KeyName(vk); // 記号系は仮想キー名
         }
 
+        // 吹き出し 1 つ。Count は 1 から（ラベルは 2 以上で ×n）。
+        public class Bubble { public string Text, Combo; public bool Typing; public DateTime Last; public int Count = 1; }
+
         // 吹き出しの積み上げ（テスト可能）。
         public class Feed
         {
