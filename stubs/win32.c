@@ -45,8 +45,9 @@ static void key_event(int vk, int up)
 static int number(const char *s, long *v)
 {
     char *end;
-    *v = strncmp(s, "0x", 2) ? strtol(s, &end, 10) : strtol(s + 2, &end, 16);
-    return end != s && end != s + 2 && *end == 0;
+    int hex = !strncmp(s, "0x", 2);
+    *v = strtol(s + 2 * hex, &end, hex ? 16 : 10);
+    return end != s + 2 * hex && *end == 0;
 }
 
 /* One event line, as the reader thread gets it from standard input. */
