@@ -75,11 +75,14 @@ namespace PelvoLin
                 int vk = (int)k.VirtualKey;
                 var m = (Held(0x11) ? Logic.Mods.Ctrl : 0) | (Held(0x12) ? Logic.Mods.Alt : 0)
                       | (Held(0x10) ? Logic.Mods.Shift : 0) | (Held(0x5B) || Held(0x5C) ? Logic.Mods.Win : 0);
-                // 前面ウィンドウの配列で印字文字を求める（下位ワード 0x0411 = 日本語配列）。
-                var hkl = NativeMethods.GetKeyboardLayout(NativeMethods.GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), IntPtr.Zero));
                 uint c = NativeMethods.MapVirtualKey((uint)vk, 2);   // MAPVK_VK_TO_CHAR
                 string ch = c == 0 ? null : ((char)c).ToString().ToLowerInvariant();
-                if (ch != null && (m & Logic.Mods.Shift) != 0) ch = Logic.ShiftChar(vk, ch, (hkl.ToInt64() & 0xFFFF) == 0x0411);
+                if (ch != null && (m & Logic.Mods.Shift) != 0)
+                {
+                    // Shift の記号は前面ウィンドウの配列で決まる（下位ワード 0x0411 = 日本語配列）。
+                    var hkl = NativeMethods.GetKeyboardLayout(NativeMethods.GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), IntPtr.Zero));
+                    ch = Logic.ShiftChar(vk, ch, (hkl.ToInt64() & 0xFFFF) == 0x0411);
+                }
                 if (Feed.Add(m, vk, DateTime.Now, ch)) Redraw();
             }
             return NativeMethods.CallNextHookEx(keyHook, code, w, l);
