@@ -134,7 +134,7 @@ namespace PelvoLin
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     for (int i = 0, y = 0; i < pills.Length; y += pills[i].Height + GAP, i++)
                     {
-                        int h = pills[i].Height, x = S.Pos[0] == 'r' ? w - pills[i].Width : S.Pos[0] == 'l' ? 0 : (w - pills[i].Width) / 2;
+                        int h = pills[i].Height, x = Align(0, w, pills[i].Width);
                         using (var path = new GraphicsPath())
                         {
                             path.AddArc(x, y, h - 1, h - 1, 90, 180);
@@ -145,11 +145,13 @@ namespace PelvoLin
                         g.DrawString(labels[i], font, Brushes.White, x + h / 2, y + 4);
                     }
                 }
-                at = new Point(S.Pos[0] == 'r' ? area.Right - MARGIN - w : S.Pos[0] == 'l' ? area.Left + MARGIN : area.Left + (area.Width - w) / 2,
-                               top ? area.Top + MARGIN : area.Bottom - MARGIN - height);
+                at = new Point(Align(area.Left + MARGIN, area.Width - 2 * MARGIN, w), top ? area.Top + MARGIN : area.Bottom - MARGIN - height);
                 return bmp;
             }
         }
+
+        // 幅 width を left から span の中で pos の左右（r 右寄せ / l 左寄せ / c 中央）に置いた x。
+        int Align(int left, int span, int width) { return left + (S.Pos[0] == 'r' ? span - width : S.Pos[0] == 'l' ? 0 : (span - width) / 2); }
 
         // クリック位置を中心にリングを描く（Tick が少し後に消す）。
         void Ring(int x, int y)
