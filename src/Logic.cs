@@ -116,19 +116,19 @@ namespace PelvoLin
                     // The WM_CHAR character wins unless it is empty or a control character, so IME
                     // and layout-specific output is shown as typed. A space is drawn as "␣" so it
                     // stays visible.
-                    string ch2 = (!string.IsNullOrEmpty(ch) && !char.IsControl(ch[0])) ? (ch == " " ? "␣" : ch) : TypedChar(m, vk);
+                    string text = (!string.IsNullOrEmpty(ch) && !char.IsControl(ch[0])) ? (ch == " " ? "␣" : ch) : TypedChar(m, vk);
                     // TypedChar can return "", for example Shift+0 maps to a space that Trim
                     // removes. That input adds nothing.
-                    if (ch2 == "") return false;
+                    if (text == "") return false;
                     if (join && last.Typing)
                     {
-                        last.Text += ch2;                               // 直前の吹き出しに継ぎ足す
+                        last.Text += text;                              // 直前の吹き出しに継ぎ足す
                         if (last.Text.Length > MaxTyped)
                             last.Text = "…" + last.Text.Substring(last.Text.Length - MaxTyped + 1);
                         last.Last = now;
                         return true;
                     }
-                    Push(new Bubble { Text = ch2, Typing = true, Last = now });
+                    Push(new Bubble { Text = text, Typing = true, Last = now });
                     return true;
                 }
                 // Backspace trims only a typing bubble that has never been truncated. After
