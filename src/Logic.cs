@@ -193,8 +193,7 @@ namespace PelvoLin
         public static string ShiftChar(int vk, string unshifted, bool jp)
         {
             if (vk >= 0x41 && vk <= 0x5A) return ((char)vk).ToString();
-            // 226 is the same key as 0xE2 in NAMES.
-            if (jp && vk == 226) return "_";
+            if (jp && vk == 0xE2) return "_";
             string u = jp ? "1!2\"3#4$5%6&7'8(9)0 -=^~\\|@`[{;+:*]},<.>/?" : "1!2@3#4$5%6^7&8*9(0)-_=+[{]}\\|;:'\",<.>/?`~";
             // The table is read as character pairs: unshifted, then shifted. A space as the
             // shifted half means the key has no shifted character, so "" is returned.
