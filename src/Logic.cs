@@ -180,8 +180,7 @@ namespace PelvoLin
             {
                 // Age is measured from Last, so joined or counted bubbles stay up longer than
                 // single ones.
-                int removed = Items.RemoveAll(b => (now - b.Last).TotalSeconds > sec);
-                return removed > 0;
+                return Items.RemoveAll(b => (now - b.Last).TotalSeconds > sec) > 0;
             }
 
             public readonly List<Bubble> Items = new List<Bubble>();
